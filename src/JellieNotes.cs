@@ -114,7 +114,8 @@ internal class JellieNotes : ApplicationContext {
         };
         timer.Start();
     }
-    void Open(){ if(address!=null) Process.Start(new ProcessStartInfo(address){UseShellExecute=true}); }
+    // Mono's shell open of a URL fails on Unix, so the address goes to xdg-open there.
+    void Open(){ if(address!=null) Process.Start(Environment.OSVersion.Platform==PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\""+address+"\""){UseShellExecute=false} : new ProcessStartInfo(address){UseShellExecute=true}); }
     protected override void ExitThreadCore(){
         // Guards against re-entry, since ExitThread can be reached from the menu, the timer and
         // base disposal.
