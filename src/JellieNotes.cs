@@ -74,14 +74,14 @@ internal class JellieNotes : ApplicationContext {
         // Both streams are drained asynchronously so a full stderr pipe cannot block the engine.
         backend.BeginOutputReadLine();
         backend.BeginErrorReadLine();
-        var deadline=DateTime.UtcNow;
+        var started=DateTime.UtcNow;
         bool opened=false;
         timer=new System.Windows.Forms.Timer{Interval=250};
         timer.Tick += delegate {
             if(exiting) return;
             // The 70-second limit applies only until the page first opens; an engine exit is
             // reported at any time, falling back to a generic message when no ERROR line arrived.
-            if(backend.HasExited || (!opened && (DateTime.UtcNow-deadline).TotalSeconds>70)){
+            if(backend.HasExited || (!opened && (DateTime.UtcNow-started).TotalSeconds>70)){
                 var message=startupError ?? "The local engine could not start. Reinstall JellieNotes if restarting does not help.";
                 if (smoke) File.WriteAllText(report, "FAILED: "+message); else MessageBox.Show(message,"JellieNotes",MessageBoxButtons.OK,MessageBoxIcon.Error);
                 ExitThread();
