@@ -82,6 +82,11 @@ internal class JellieNotes : ApplicationContext {
             // The 70-second limit applies only until the page first opens; an engine exit is
             // reported at any time, falling back to a generic message when no ERROR line arrived.
             if(backend.HasExited || (!opened && (DateTime.UtcNow-started).TotalSeconds>70)){
+                // Stopped so the modal error box cannot let further ticks show it again.
+                timer.Stop();
+                // HasExited can turn true before the output reader delivers the last lines;
+                // WaitForExit() also waits for the output to end, so an ERROR line is not lost.
+                if(backend.HasExited) backend.WaitForExit();
                 var message=startupError ?? "The local engine could not start. Reinstall JellieNotes if restarting does not help.";
                 if (smoke) File.WriteAllText(report, "FAILED: "+message); else MessageBox.Show(message,"JellieNotes",MessageBoxButtons.OK,MessageBoxIcon.Error);
                 ExitThread();
